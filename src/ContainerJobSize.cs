@@ -1,0 +1,8 @@
+namespace Substantive.Infrastructure.ContainerJobRunner;
+
+public enum ContainerJobSize
+{
+    Smallest,
+    General,
+    Gpu
+}
