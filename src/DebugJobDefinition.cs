@@ -61,6 +61,11 @@ public sealed record DebugJobDefinition : IValidatableObject
 public sealed record DotNetProcessOptions
 {
     /// <summary>
+    /// Name of this sub-block.
+    /// </summary>
+    public const string Name = "DotNetProcess";
+
+    /// <summary>
     /// Path (or command name resolvable on <c>PATH</c>) of the executable to invoke.
     /// Defaults to <c>"dotnet"</c>.
     /// </summary>
@@ -80,6 +85,11 @@ public sealed record DotNetProcessOptions
 public sealed record LocalContainerOptions
 {
     /// <summary>
+    /// Name of this sub-block.
+    /// </summary>
+    public const string Name = "LocalContainerOptions";
+
+    /// <summary>
     /// Path to a <c>Dockerfile</c> on the host. Required.
     /// </summary>
     [Required(ErrorMessage = "Misconfigured: DockerfilePath is required for LocalContainerOptions.")]
@@ -90,6 +100,11 @@ public sealed record LocalContainerOptions
     /// </summary>
     [Required(ErrorMessage = "Misconfigured: BuildContext is required for LocalContainerOptions.")]
     public string BuildContext { get; set; } = null!;
+
+    /// <summary>
+    /// When <see langword="true"/>, the image is built without the build cache. Defaults to false.
+    /// </summary>
+    public bool NoCache { get; set; }
 
     /// <summary>
     /// When <see langword="true"/>, the debug port is exposed. Defaults to false.
@@ -109,6 +124,11 @@ public sealed record LocalContainerOptions
 public sealed record LocalContainerImageOptions
 {
     /// <summary>
+    /// Name of this sub-block.
+    /// </summary>
+    public const string Name = "LocalContainerImageOptions";
+
+    /// <summary>
     /// Image name to push to the registry. Required (e.g. <c>"my-image:latest"</c>).
     /// </summary>
     [Required(ErrorMessage = "Misconfigured: ImageName is required for LocalContainerImageOptions.")]
@@ -127,30 +147,6 @@ public sealed record LocalContainerImageOptions
     /// <summary>
     /// When <see langword="true"/>, the job is configured for debug-port mapping.
     /// Defaults to false.
-    /// </summary>
-    public bool EnableDebugPort { get; set; }
-
-    /// <summary>
-    /// Container-side debug-adapter port. Defaults to 4025.
-    /// </summary>
-    public int DebugPort { get; set; } = 4025;
-}
-
-/// <summary>
-/// Configuration for prebuilt image execution against an Azure Container App Job.
-/// </summary>
-public sealed record RemoteContainerImageOptions
-{
-    /// <summary>
-    /// Fully-qualified image reference to run (e.g. <c>"nginx:latest"</c> or
-    /// <c>"registry.example.com/stack/image:tag"</c>). Required.
-    /// </summary>
-    [Required(ErrorMessage = "Misconfigured: ImageName is required for RemoteContainerImageOptions.")]
-    public string ImageName { get; set; } = null!;
-
-    /// <summary>
-    /// When <see langword="true"/>, the remote job is configured for debug-port-map similar to
-    /// local container mode. Defaults to false.
     /// </summary>
     public bool EnableDebugPort { get; set; }
 

@@ -2,7 +2,8 @@
  * Holds the settings for launching a worker container: the image reference, an optional debug port
  * (off by default, port 4025), and optional private registry server, username and password.
  * ImageName carries a DataAnnotations Required attribute. The record also implements
- * IValidatableObject. ToString prints the image and registry server. It shows the password only as
+ * IValidatableObject: when RegistryServer is set, RegistryUsername and RegistryPassword are
+ * required too. ToString prints the image and registry server. It shows the password only as
  * "***" when set or "null" when not, and leaves out the username and debug settings.
  */
 using System.ComponentModel.DataAnnotations;
@@ -14,6 +15,11 @@ namespace Substantive.Infrastructure.ContainerJobRunner;
 /// </summary>
 public sealed record RemoteContainerImageOptions : IValidatableObject
 {
+    /// <summary>
+    /// Name of this sub-block.
+    /// </summary>
+    public const string Name = "RemoteContainerImageOptions";
+
     /// <summary>
     /// Container image to run (e.g., "image-name:tag").
     /// Required, but can be left blank if it's injected by other configuration.
@@ -52,9 +58,19 @@ public sealed record RemoteContainerImageOptions : IValidatableObject
     /// <inheritdoc/>
     public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
     {
-        // Returns an empty sequence, so object-level validation adds no errors beyond the
-        // attribute checks on the properties.
-        yield break;
+        // When a registry server is set, its username and password are required too.
+        if (RegistryServer is not null)
+        {
+            if (RegistryUsername is null)
+            {
+                yield return new ValidationResult("RegistryUsername is required when RegistryServer is set.", [nameof(RegistryUsername)]);
+            }
+
+            if (RegistryPassword is null)
+            {
+                yield return new ValidationResult("RegistryPassword is required when RegistryServer is set.", [nameof(RegistryPassword)]);
+            }
+        }
     }
 
     /// <inheritdoc/>
