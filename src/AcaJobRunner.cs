@@ -100,9 +100,9 @@ internal sealed class AcaJobRunner
         // A job created by CreateJobAsync has a container named "container-job", so that name is
         // used here rather than the "worker" fallback.
         var containerName = containerTemplate?.Name ?? "worker";
-        // The job's own image wins over the options: a job defined with worker:1.0 still runs 1.0
-        // even if ContainerImage says worker:1.2.
-        var desiredImage = containerTemplate?.Image ?? acaJobOptions.ContainerImage;
+        // The requested image wins over the job's own: a job defined with worker:1.0 runs 1.2 when
+        // ContainerImage says worker:1.2; the job's image serves only when none is requested.
+        var desiredImage = string.IsNullOrWhiteSpace(acaJobOptions.ContainerImage) ? containerTemplate?.Image : acaJobOptions.ContainerImage;
 
         var executionTemplate = new ContainerAppJobExecutionTemplate();
 

@@ -51,4 +51,49 @@ public class RunAsyncTests
 		Assert.Equal(["--alpha", "--beta"], started.Args);
 		Assert.Contains("\"tenant\":\"t1\"", started.Env[0].Value);
 	}
+
+	[Fact]
+	public async Task RunAsync_OnAnExistingJob_StartsTheRequestedImageWithoutCreatingTheJobAgain()
+	{
+		var host = new TestHost();
+
+		await host.Facade.RunAsync(Request("Rerun-Worker", "registry.example/worker:1"));
+		await host.Facade.RunAsync(Request("Rerun-Worker", "registry.example/worker:2"));
+
+		var jobId = ResourceGroupId + "/providers/Microsoft.App/jobs/rerun-worker";
+		Assert.Equal("registry.example/worker:1", Assert.Single(AppContainersStandIn.Jobs[jobId].Template!.Containers).Image);
+		Assert.Single(host.Events, e => e.EventId == 70030);
+		Assert.Equal(
+			["registry.example/worker:1", "registry.example/worker:2"],
+			ExecutionsOf(jobId).Select(e => Assert.Single(e.Template.Containers)).Select(c => c.Image));
+	}
+
+	[Fact]
+	public async Task RunAsync_Gpu_CreatesTheJobOnTheGpuWorkloadProfile()
+	{
+		await new TestHost(o => o.GpuWorkloadProfileName = "gpu-t4").Facade.RunAsync(Request("Gpu-Worker", "registry.example/gpu:1", ContainerJobSize.Gpu));
+
+		var job = AppContainersStandIn.Jobs[ResourceGroupId + "/providers/Microsoft.App/jobs/gpu-worker"];
+		Assert.Equal("gpu-t4", job.WorkloadProfileName);
+		var resources = Assert.Single(job.Template!.Containers).Resources!;
+		Assert.Equal((8.0, "56Gi"), (resources.Cpu, resources.Memory));
+	}
+
+	[Fact]
+	public async Task RunAsync_RefusesBeforeAnythingIsCreated()
+	{
+		var facade = new TestHost().Facade;
+		await Assert.ThrowsAsync<ArgumentException>(() => facade.RunAsync(Request(" ", "registry.example/worker:1")));
+		await Assert.ThrowsAsync<ArgumentException>(() => facade.RunAsync(Request("Refused-Worker", "")));
+
+		var noEnvironment = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+			new TestHost(o => o.AcaEnvironmentId = null).Facade.RunAsync(Request("Refused-Worker", "registry.example/worker:1")));
+		Assert.Contains("AcaEnvironmentId is not configured", noEnvironment.Message);
+
+		var noGpuProfile = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+			new TestHost(o => o.GpuWorkloadProfileName = " ").Facade.RunAsync(Request("Refused-Worker", "registry.example/worker:1", ContainerJobSize.Gpu)));
+		Assert.Contains("GpuWorkloadProfileName is not configured", noGpuProfile.Message);
+
+		Assert.DoesNotContain(AppContainersStandIn.Jobs.Keys, k => k.EndsWith("/jobs/refused-worker"));
+	}
 }
