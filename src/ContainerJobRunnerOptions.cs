@@ -41,7 +41,7 @@ public sealed record ContainerJobRunnerOptions : IValidatableObject
     /// Per-job debug-mode definitions consumed by the container entry point on worker start.
     /// Defaults empty.
     /// </summary>
-    [ValidateObjectMembers]
+    [ValidateEnumeratedItems]
     public IList<DebugJobDefinition> DebugJobs { get; set; } = new List<DebugJobDefinition>();
 
     /// <summary>
