@@ -9,7 +9,7 @@ namespace Substantive.Infrastructure.ContainerJobRunner;
 ///
 /// The container pipeline executes three steps sequentially:
 /// <list type="number">
-///   <item><description>docker build -t [image] -f [dockerfile] [buildContext]</description></item>
+///   <item><description>docker build [--no-cache] -t [image] -f [dockerfile] [buildContext]</description></item>
 ///   <item><description>docker run --rm [image]</description></item>
 ///   <item><description>docker rmi [image]</description></item>
 /// </list>
@@ -61,11 +61,12 @@ sealed class LocalContainerRunner(
 		try
 		{
 			// Build
-			// docker build -t [image] -f [dockerfile] [buildContext]
+			// docker build [--no-cache] -t [image] -f [dockerfile] [buildContext]
 			logger.LogContainerImageBuilding(imageTag, jobName);
 
 			await this.RunDockerAsync([
 				"build",
+				.. localContainer.NoCache ? ["--no-cache"] : Array.Empty<string>(),
 				"-t", imageTag,
 				"-f", localContainer.DockerfilePath!,
 				localContainer.BuildContext!
