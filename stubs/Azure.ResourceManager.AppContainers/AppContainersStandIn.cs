@@ -49,28 +49,22 @@ namespace Azure.ResourceManager.AppContainers
         /// <summary>The stored job; only valid on a handle answered by <see cref="GetAsync"/>.</summary>
         public ContainerAppJobData Data { get; private init; } = null!;
 
-        public Task<Response<ContainerAppJobResource>> GetAsync(CancellationToken cancellationToken = default)
-        {
-            if (!AppContainersStandIn.Jobs.TryGetValue(Id.ToString(), out var data))
-            {
-                throw new RequestFailedException(404, $"The job '{Id}' was not found.");
-            }
-
-            return Task.FromResult(Response.FromValue(new ContainerAppJobResource(Id) { Data = data }, null!));
-        }
+        public Task<Response<ContainerAppJobResource>> GetAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(Response.FromValue(new ContainerAppJobResource(Id) { Data = Stored() }, null!));
 
         public Task StartAsync(WaitUntil waitUntil, ContainerAppJobExecutionTemplate template, CancellationToken cancellationToken = default)
         {
-            if (!AppContainersStandIn.Jobs.ContainsKey(Id.ToString()))
-            {
-                throw new RequestFailedException(404, $"The job '{Id}' was not found.");
-            }
-
+            _ = Stored();
             AppContainersStandIn.Executions.Enqueue((Id, template));
             Console.WriteLine($"[Container Apps stand-in] started an execution of {Id}:" + string.Concat(template.Containers.Select(c =>
                 $" container {c.Name} image={c.Image} env=[{string.Join(", ", c.Env.Select(e => $"{e.Name}={e.Value}"))}] args=[{string.Join(", ", c.Args)}]")));
             return Task.CompletedTask;
         }
+
+        /// <summary>The job stored under this id, as a 404 when there is none.</summary>
+        private ContainerAppJobData Stored() => AppContainersStandIn.Jobs.TryGetValue(Id.ToString(), out var data)
+            ? data
+            : throw new RequestFailedException(404, $"The job '{Id}' was not found.");
     }
 
     /// <summary>
