@@ -1,5 +1,5 @@
 // The example worker host: `run FILE` calls RunAsync and `debug FILE` calls DebugAsync with the
-// request in the JSON file FILE; settings come from appsettings.json and the command line.
+// request in the JSON file FILE; settings come from appsettings.json and the arguments after FILE.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
@@ -16,7 +16,7 @@ if (workerPayload is not null)
 	return;
 }
 
-var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
+var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args[2..], ContentRootPath = AppContext.BaseDirectory });
 builder.Services.AddContainerJobRunner(options => builder.Configuration.GetSection("ContainerJobRunner").Bind(options));
 
 using var host = builder.Build();
