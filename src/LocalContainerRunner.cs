@@ -31,7 +31,7 @@ sealed class LocalContainerRunner(
 
 		var localContainer = definition.LocalContainer!;
 
-		var imageTag = $"worker-local:{DateTime.UtcNow:yyyyMMddHHmmss}";
+		var imageTag = $"worker-local:{DateTime.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}";
 
 		logger.LogContainerPipelineScheduled(definition.JobName, imageTag, localContainer.DockerfilePath!, payload.JobId);
 
