@@ -50,21 +50,19 @@ public sealed record ContainerJobRunnerOptions : IValidatableObject
     /// </summary>
     public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
     {
-        System.Collections.Generic.IList<DebugJobDefinition>? debugJobs = DebugJobs;
-
-        if (debugJobs is null)
+        if (DebugJobs is null)
         {
             yield break;
         }
 
         // Duplicate JobName guard: case-insensitive ordinal comparison.
-        System.Collections.Generic.IEnumerable<string> duplicateJob = debugJobs
+        IEnumerable<string> duplicateJobNames = DebugJobs
             .Where(static j => !string.IsNullOrWhiteSpace(j.JobName))
             .GroupBy(static j => j.JobName, StringComparer.OrdinalIgnoreCase)
             .Where(static g => g.Count() > 1)
             .Select(static g => g.Key);
 
-        foreach (string name in duplicateJob)
+        foreach (string name in duplicateJobNames)
         {
             yield return new ValidationResult($"Misconfigured: duplicate JobName '{name}' in {nameof(DebugJobs)}.");
         }
