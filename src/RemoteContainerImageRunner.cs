@@ -14,10 +14,10 @@ internal sealed class RemoteContainerImageRunner(IHostEnvironment hostEnvironmen
 
     public Task RunAsync(DebugJobDefinition definition, JobPayload payload, IReadOnlyDictionary<string, string> environmentVariables, IReadOnlyList<string> arguments, CancellationToken cancellationToken = default)
     {
-        System.ArgumentNullException.ThrowIfNull(payload);
+        ArgumentNullException.ThrowIfNull(payload);
         var remoteContainerImage = definition.RemoteContainerImage!;
         this.logger.LogRemoteContainerRunScheduled(definition.JobName, remoteContainerImage.ImageName, payload.JobId);
-        _ = Task.Run(async () => await this.RunContainerAsync(remoteContainerImage, definition.JobName, payload, environmentVariables, arguments));
+        _ = Task.Run(() => this.RunContainerAsync(remoteContainerImage, definition.JobName, payload, environmentVariables, arguments));
         return Task.CompletedTask;
     }
 
